@@ -162,7 +162,7 @@ namespace TGAutoSenderTools
             script.AppendLine("set \"SRC=\"");
             script.AppendLine("if exist \"%TMP%\\%MAIN%\" set \"SRC=%TMP%\\%MAIN%\"");
             script.AppendLine("if not defined SRC (");
-            script.AppendLine("  for /r \"%TMP%\" %%F in (%MAIN%) do (");
+            script.AppendLine("  for /r \"%TMP%\" %%F in (%MAIN%) do if exist \"%%F\" (");
             script.AppendLine("    set \"SRC=%%F\"");
             script.AppendLine("    goto source_found");
             script.AppendLine("  )");
@@ -197,13 +197,13 @@ namespace TGAutoSenderTools
             script.AppendLine("ping 127.0.0.1 -n 2 > nul");
             script.AppendLine("del /f /q \"%~f0\"");
             script.AppendLine("exit /b 1");
-            File.WriteAllText(scriptPath, script.ToString(), Encoding.Default);
+            File.WriteAllText(scriptPath, script.ToString(), new UTF8Encoding(false));
             return scriptPath;
         }
 
         private static string EscapeCmdValue(string value)
         {
-            return (value ?? "").Replace("^", "^^").Replace("&", "^&").Replace("|", "^|").Replace("<", "^<").Replace(">", "^>").Replace("\"", "");
+            return (value ?? "").Replace("\"", "");
         }
 
         private static void LaunchUpdateCmd(string appDir, string scriptPath)

@@ -20,7 +20,7 @@ namespace TGAutoSenderTools.Tests
         /// <summary>Copies the built exe into a new app folder inside a new temporary folder.</summary>
         public static string NewAppDir(string project, string exeName)
         {
-            string appDir = Path.Combine(Path.GetTempPath(), "tgas-" + Guid.NewGuid().ToString("N"), "app");
+            string appDir = Path.Combine(Path.GetTempPath(), "tgas-" + Guid.NewGuid().ToString("N"), "TG 自動發送");
             Directory.CreateDirectory(appDir);
             File.Copy(Path.Combine(Root, project, "bin", Configuration, "net48", exeName), Path.Combine(appDir, exeName));
             return appDir;
@@ -38,6 +38,8 @@ namespace TGAutoSenderTools.Tests
             {
                 psi.ArgumentList.Add(arg);
             }
+            // As on Windows, where the default (ANSI) encoding is not UTF-8.
+            psi.Environment["LC_ALL"] = "C";
             psi.Environment["PATH"] = Path.Combine(Root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             using Process tool = Process.Start(psi);
             var stderr = tool.StandardError.ReadToEndAsync();

@@ -21,7 +21,7 @@ namespace TGAutoSenderTools.Tests
             string script = File.ReadAllText(scriptPath);
             Assert.Contains("set \"APPDIR=" + appDir + "\"", script);
             Assert.Contains("set \"ZIP=./TGAutoSender_Portable.zip\"", script);
-            Assert.Contains("set \"MAIN=TG^&Sender.exe\"", script);
+            Assert.Contains("set \"MAIN=TG&Sender.exe\"", script);
             Assert.Contains("set \"VERSION=2.0.1\"", script);
             Assert.Contains("set \"PID=1234\"", script);
             Assert.Contains("cmd.exe: call " + scriptPath, stderr);
