@@ -11,7 +11,7 @@ namespace TGAutoSenderTools.Tests
         [Fact]
         public void Silent_EndsMainAppAndDeletesItsFolder()
         {
-            string appDir = Tool.NewAppDir("002_TGAutoSenderTools", "Uninstall.exe");
+            string appDir = Tool.NewAppDir("Uninstall", "Uninstall.exe");
             string parent = Path.GetDirectoryName(appDir);
             string mainApp = Path.Combine(parent, "TGAutoSender");
             File.Copy("/bin/sleep", mainApp);
@@ -28,7 +28,7 @@ namespace TGAutoSenderTools.Tests
         [Fact]
         public void AnsweredNo_KeepsFolder()
         {
-            string appDir = Tool.NewAppDir("002_TGAutoSenderTools", "Uninstall.exe");
+            string appDir = Tool.NewAppDir("Uninstall", "Uninstall.exe");
 
             var (exitCode, stderr) = Tool.Run(appDir, Path.Combine(appDir, "Uninstall.exe"), new string[0], Title);
 

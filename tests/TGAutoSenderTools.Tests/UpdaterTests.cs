@@ -10,7 +10,7 @@ namespace TGAutoSenderTools.Tests
         [Fact]
         public void StartedByMainApp_WritesUpdateScriptAndHandsItToCmd()
         {
-            string appDir = Tool.NewAppDir("001_TGAutoSenderTools", "TGAutoSenderUpdater.exe");
+            string appDir = Tool.NewAppDir("TGAutoSenderUpdater", "TGAutoSenderUpdater.exe");
             File.WriteAllText(Path.Combine(appDir, "TGAutoSender_Portable.zip"), "zip");
 
             var (exitCode, stderr) = Tool.Run(appDir, Path.Combine(appDir, "TGAutoSenderUpdater.exe"), new[] {
@@ -32,7 +32,7 @@ namespace TGAutoSenderTools.Tests
         [InlineData(0, new[] { "--version", "2.0.1" })]
         public void WithoutDownloadedZipOrLaunchOptions_ShowsBoxAndWritesNoScript(int expectedExitCode, string[] args)
         {
-            string appDir = Tool.NewAppDir("001_TGAutoSenderTools", "TGAutoSenderUpdater.exe");
+            string appDir = Tool.NewAppDir("TGAutoSenderUpdater", "TGAutoSenderUpdater.exe");
 
             var (exitCode, stderr) = Tool.Run(appDir, Path.Combine(appDir, "TGAutoSenderUpdater.exe"), args, Title);
 
